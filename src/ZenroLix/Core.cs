@@ -1,0 +1,17 @@
+/*
+ * Short aliases for the shared logger and the view and rotate keys, plus the pickup prompt text.
+ */
+using UnityEngine;
+using FybCommon;
+
+namespace ZenroLix
+{
+    internal static class Core
+    {
+        internal const string PickupLabel = "Hold Right Click";
+
+        public static MelonLoader.MelonLogger.Instance Log => Kit.Log;
+        public static KeyCode ViewKey => FortifyApi.UseKey;
+        public static KeyCode RotateKey => Kit.RotateKey;
+    }
+}
