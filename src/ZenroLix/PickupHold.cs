@@ -47,7 +47,7 @@ internal static class PickupHold
             _target = id;
             Progress = 0f;
             // the hold only starts on a fresh press
-            if (!Keys.MouseDown(1)) { _start = -1f; return false; }
+            if (!InputUtil.MouseDown(1)) { _start = -1f; return false; }
             _start = Time.unscaledTime;
         }
 

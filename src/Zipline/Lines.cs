@@ -604,7 +604,7 @@ namespace Zipline
         {
             // Falls back to the raw right mouse button if GameInput throws.
             try { return GameInput.GetButtonDown(GameInput.ButtonCode.SecondaryClick); }
-            catch { return Keys.MouseDown(1); }
+            catch { return InputUtil.MouseDown(1); }
         }
         #endregion
     }
