@@ -38,13 +38,15 @@ namespace Zipline.Tests
         /// <summary>The hint drawn in the last frame.</summary>
         protected static string Hint => Placement.Hint;
 
-        /// <summary>Kit in hand: the first pole 4.4 m ahead of the origin, the far one 4.4 m past farZ.</summary>
-        protected static void PlaceLine(float farZ = 40f)
+        /// <summary>Buys a kit and, from (x, 0, 0) looking along z, places the first pole 4.4 m
+        /// ahead and the far one 40 m on.</summary>
+        protected static void PlaceLine(float x = 0f)
         {
+            Game.Player.transform.position = new Vector3(x, 0f, 0f);
             Game.BuyAndEquipKit();
             Game.Frame();
             Game.Tap(KeyCode.Mouse0);
-            Game.WalkTo(new Vector3(0f, 0f, farZ));
+            Game.WalkTo(new Vector3(x, 0f, 40f));
             Game.Tap(KeyCode.Mouse0);
         }
 
