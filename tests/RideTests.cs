@@ -44,5 +44,16 @@ namespace Zipline.Tests
             Game.Tap(KeyCode.E);
             Assert.False(Game.Movement.CanMove);
         }
+
+        [Fact]
+        public void TheRideKeyIsIgnoredWhileTheGameHasTheKeyboard()
+        {
+            PlaceLine();
+            LookAtFirstPole();
+            Il2CppScheduleOne.GameInput.IsTyping = true;
+            try { Game.Tap(KeyCode.E); }
+            finally { Il2CppScheduleOne.GameInput.IsTyping = false; }
+            Assert.True(Game.Movement.CanMove);
+        }
     }
 }
