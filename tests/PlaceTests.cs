@@ -80,7 +80,7 @@ namespace Zipline.Tests
             Game.Inventory.Equip(-1);
             Game.Frame();
             Assert.Contains(MelonLogger.Lines, l => l.Contains("the kit was put away, so the first pole was taken back"));
-            Assert.DoesNotContain(Object.FindObjectsOfType<GameObject>(), g => g.name == "zl_StartPole");
+            Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<GameObject>(), g => g.name == "zl_StartPole");
         }
 
         [Fact]

@@ -133,7 +133,7 @@ namespace ZiplineHost
         public static ShopInterface Shop(string name) => ShopInterface.AllShops.First(s => s.ShopName == name);
 
         /// <summary>The bases of the strung poles, read from the scene.</summary>
-        public static List<Transform> Poles => Object.FindObjectsOfType<Transform>()
+        public static List<Transform> Poles => Resources.FindObjectsOfTypeAll<Transform>()
             .Where(t => t.name == "PoleA" || t.name == "PoleB").OrderBy(t => t.name).ToList();
 
         /// <summary>A pole's height, from its top lamp's light 0.3 m above the pole.</summary>

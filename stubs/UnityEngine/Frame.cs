@@ -25,7 +25,7 @@ namespace UnityEngine
     public static class Time
     {
         public static int frameCount;
-        public static float deltaTime, unscaledTime, time;
+        public static float deltaTime, unscaledTime;
 
         /// <summary>For the host: starts the next frame, dt seconds on, and clears this frame's presses.</summary>
         public static void Advance(float dt)
@@ -33,7 +33,6 @@ namespace UnityEngine
             frameCount++;
             deltaTime = dt;
             unscaledTime += dt;
-            time += dt;
             Input.NewFrame();
         }
     }
@@ -68,7 +67,6 @@ namespace UnityEngine
         public int fontSize;
         public TextAnchor alignment;
         public FontStyle fontStyle;
-        public bool wordWrap;
         public GUIStyleState normal = new GUIStyleState();
     }
 

@@ -62,8 +62,6 @@ namespace UnityEngine
         {
             foreach (var go in Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.Kept).ToList()) Destroy(go);
         }
-
-        public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().ToArray();
     }
 
     public sealed class GameObject : Object
@@ -193,7 +191,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
     }
 
     public sealed class Transform : Component

@@ -138,7 +138,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         /// <summary>Copies from the active render texture, which the stand-in never draws into.</summary>
         public void ReadPixels(Rect source, int destX, int destY) { }
         public void Apply() { }
@@ -200,10 +199,9 @@ namespace UnityEngine
         public float spatialBlend, minDistance = 1f, maxDistance = 500f, volume = 1f, pitch = 1f;
         public AudioRolloffMode rolloffMode;
         public bool isPlaying { get; private set; }
-        public AudioClip lastOneShot { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip c) => lastOneShot = c;
+        public void PlayOneShot(AudioClip c) { }
     }
 }
 
