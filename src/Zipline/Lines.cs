@@ -225,7 +225,13 @@ namespace Zipline
                 // is shown is the path that was checked.
                 UpdateGhostCable(Top(from.Value, at, ha), Top(at, from.Value, hb), valid);
             }
-            else if (_ghostCable != null) _ghostCable.SetActive(false);
+            else
+            {
+                // The first pole's ghost stands upright at its own 6.5 m, not as the last far-end preview left it.
+                _ghostEnd.transform.rotation = Quaternion.identity;
+                SetPoleHeight(_ghostEnd, FirstPoleHeight);
+                if (_ghostCable != null) _ghostCable.SetActive(false);
+            }
             if (!_ghostEnd.activeSelf) _ghostEnd.SetActive(true);
             if (valid == _ghostValid) return;
             _ghostValid = valid;
@@ -567,10 +573,10 @@ namespace Zipline
                     Vector3 foot = far != null ? far.forward * 1.6f : Vector3.zero;
                     move.Teleport(landing + foot + Vector3.up * 0.1f, true);
                 }
-                // Movement is unlocked whether or not the rider arrived.
-                move.CanMove = true;
             }
-            catch { }
+            catch (Exception e) { Kit.Log?.Warning("Zipline: couldn't set the rider down: " + e.Message); }
+            // Movement is unlocked whether or not the rider arrived, even when the landing failed.
+            move.CanMove = true;
             _line = null;
         }
 
