@@ -1,5 +1,5 @@
 /*
- * Short aliases for the shared logger and the view and rotate keys, plus the pickup prompt text.
+ * Short aliases for the shared logger and the use and rotate keys, plus the pickup prompt text.
  */
 using UnityEngine;
 using FybCommon;
@@ -11,7 +11,7 @@ namespace ZenroLix
         internal const string PickupLabel = "Hold Right Click";
 
         public static MelonLoader.MelonLogger.Instance Log => Kit.Log;
-        public static KeyCode ViewKey => FortifyApi.UseKey;
+        public static KeyCode UseKey => FortifyApi.UseKey;
         public static KeyCode RotateKey => Kit.RotateKey;
     }
 }

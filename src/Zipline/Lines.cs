@@ -3,7 +3,7 @@
  * local start pole, then a ghost pole and a preview cable follow the aim while Clear, Flat and
  * Heights check room, length and the cable's path, and a second click hands the far base and both
  * pole heights to Placement.PlaceNow. Build turns each placement into two poles and a sagged cable
- * and records it in All, which TryUse looks up when the view key is pressed at a pole. StartRide
+ * and records it in All, which TryUse looks up when the use key is pressed at a pole. StartRide
  * locks movement, Update moves the player along the same Point curve each frame, and EndRide sets
  * them down at the far base.
  */
@@ -22,7 +22,7 @@ namespace Zipline
 {
     /// <summary>
     /// Zipline: two steel poles and a cable between them. Place the first pole, then the other end, and the poles
-    /// grow until the cable clears what's in between. Press the view key at either pole to ride to the other one.
+    /// grow until the cable clears what's in between. Press the use key at either pole to ride to the other one.
     /// </summary>
     internal static class Lines
     {
@@ -167,7 +167,7 @@ namespace Zipline
                 Kit.Log?.Msg($"Zipline strung: {far:0} m, poles {ha:0.#} m and {hb:0.#} m.");
                 // The real placement now draws this line, so the local start pole is destroyed.
                 ClearStart();
-                FortifyApi.Notify("Zipline ready", $"{far:0} m line. Press {Core.ViewKey} at either pole to ride.");
+                FortifyApi.Notify("Zipline ready", $"{far:0} m line. Press {Core.UseKey} at either pole to ride.");
             }
             return true;
         }
@@ -471,7 +471,7 @@ namespace Zipline
         #endregion
 
         #region Ride
-        /// <summary>The view key at either pole rides the line to the other pole.</summary>
+        /// <summary>The use key at either pole rides the line to the other pole.</summary>
         public static bool TryUse(Placement.Placed p, RaycastHit hit, out string hint)
         {
             hint = null;
@@ -487,9 +487,9 @@ namespace Zipline
                 if (t == line.PoleA) { fromA = true; break; }
             }
             float length = Vector3.Distance(line.TopA, line.TopB);
-            hint = $"[{Core.ViewKey}] Ride the zipline ({length:0} m)    [Hold Right Click] Take the zipline down";
+            hint = $"[{Core.UseKey}] Ride the zipline ({length:0} m)    [{Core.PickupLabel}] Take the zipline down";
             // No new ride starts within 0.5 s of the last one ending.
-            if (Time.unscaledTime - _endedAt > 0.5f && FortifyApi.KeyDown(Core.ViewKey))
+            if (Time.unscaledTime - _endedAt > 0.5f && FortifyApi.KeyDown(Core.UseKey))
                 StartRide(line, fromA);
             return true;
         }
