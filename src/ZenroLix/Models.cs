@@ -92,7 +92,7 @@ internal static class Models
         // Lights are disabled so the icon model lights nothing around it.
         foreach (var l in pole.GetComponentsInChildren<Light>(true)) l.enabled = false;
         // Scaling X and Z by 2.4 thickens the pole for the icon while its height stays 6.5.
-        pole.transform.localScale = new Vector3(Models.WallHeight, 1f, Models.WallHeight);
+        pole.transform.localScale = new Vector3(2.4f, 1f, 2.4f);
         pole.transform.localRotation = UnityEngine.Quaternion.Euler(0, 0, -45f);
         return host;
     }
