@@ -11,6 +11,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using FybCommon;
 using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 

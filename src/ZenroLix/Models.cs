@@ -93,7 +93,7 @@ internal static class Models
         foreach (var l in pole.GetComponentsInChildren<Light>(true)) l.enabled = false;
         // Scaling X and Z by 2.4 thickens the pole for the icon while its height stays 6.5.
         pole.transform.localScale = new Vector3(2.4f, 1f, 2.4f);
-        pole.transform.localRotation = UnityEngine.Quaternion.Euler(0, 0, -45f);
+        pole.transform.localRotation = Quaternion.Euler(0, 0, -45f);
         return host;
     }
 
@@ -117,7 +117,7 @@ internal static class Models
             var seg = Box(root.transform, Vector3.zero, new Vector3(0.025f, 0.025f, Vector3.Distance(prev, p) + 0.02f), mat);
             // Position and rotation are set in world space, so a and b act as world points.
             seg.transform.position = (prev + p) * 0.5f;
-            seg.transform.rotation = UnityEngine.Quaternion.LookRotation(p - prev);
+            seg.transform.rotation = Quaternion.LookRotation(p - prev);
             prev = p;
         }
         Combine(root.transform);
@@ -215,7 +215,7 @@ internal static class Models
         var go = GameObject.CreatePrimitive(type);
         go.transform.SetParent(parent, false);
         go.transform.localPosition = pos;
-        go.transform.localRotation = euler.HasValue ? UnityEngine.Quaternion.Euler(euler.Value) : UnityEngine.Quaternion.identity;
+        go.transform.localRotation = euler.HasValue ? Quaternion.Euler(euler.Value) : Quaternion.identity;
         go.transform.localScale = scale;
         var r = go.GetComponent<MeshRenderer>();
         if (r != null) r.sharedMaterial = mat;

@@ -390,7 +390,7 @@ namespace Zipline
         {
             // Box 0.7 m wide and 2.4 m tall, spanning 0.2 m to 2.6 m above the spot, so low ground
             // bumps don't count.
-            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider> hits = Physics.OverlapBox(at + Vector3.up * 1.4f, new Vector3(0.35f, 1.2f, 0.35f), Quaternion.identity, SolidMask, QueryTriggerInteraction.Ignore);
+            var hits = Physics.OverlapBox(at + Vector3.up * 1.4f, new Vector3(0.35f, 1.2f, 0.35f), Quaternion.identity, SolidMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hits.Length; i++)
             {
                 Collider c = hits[i];

@@ -50,7 +50,7 @@ namespace Zipline
                 // Read through a delegate, so the current setting is used whenever Kit asks.
                 Kit.PriceMultiplier = () => _price?.Value ?? 1f;
 
-                FybCommon.FortifyApi.SetNotifyIcon("metalsign");
+                FortifyApi.SetNotifyIcon("metalsign");
                 Catalog.Add(new ItemSpec
                 {
                     Id = KitId, Name = "Zipline Kit", Price = 400f, Kind = PlaceKind.Ground,
