@@ -42,7 +42,7 @@ internal static class PickupHold
         }
 
         // A new hold starts when none is running, when the target changed, or when polling lapsed.
-        if ((_start < 0f || id != _target) || change)
+        if (_start < 0f || id != _target || change)
         {
             _target = id;
             Progress = 0f;
